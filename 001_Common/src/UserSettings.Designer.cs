@@ -1,0 +1,102 @@
+using System.CodeDom.Compiler;
+using System.Runtime.CompilerServices;
+using System.Configuration;
+using System.Diagnostics;
+
+namespace Common {
+    [CompilerGenerated]
+    [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "15.1.0.0")]
+    public sealed class UserSettings : ApplicationSettingsBase {
+        private static UserSettings defaultInstance = (UserSettings)Synchronized((SettingsBase)new UserSettings());
+
+        public static UserSettings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("True")]
+        public bool IsSyncTime {
+            get {
+                return (bool)this["IsSyncTime"];
+            }
+            set {
+                this["IsSyncTime"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("-1")]
+        public string lastCom {
+            get {
+                return (string)this["lastCom"];
+            }
+            set {
+                this["lastCom"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("")]
+        public string Setting {
+            get {
+                return (string)this["Setting"];
+            }
+            set {
+                this["Setting"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("")]
+        public string userName {
+            get {
+                return (string)this["userName"];
+            }
+            set {
+                this["userName"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("")]
+        public string password {
+            get {
+                return (string)this["password"];
+            }
+            set {
+                this["password"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("")]
+        public string lastArduinoCom {
+            get {
+                return (string)this["lastArduinoCom"];
+            }
+            set {
+                this["lastArduinoCom"] = (object)value;
+            }
+        }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("")]
+        public string lastArduinoEyeCom {
+            get {
+                return (string)this["lastArduinoEyeCom"];
+            }
+            set {
+                this["lastArduinoEyeCom"] = (object)value;
+            }
+        }
+    }
+}
