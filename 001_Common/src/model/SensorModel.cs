@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Net;
 using Common.com.logger;
-using Common.com.device.common;
-using Common.debug;
 using Common.com485;
 using Common.controller;
 
@@ -538,8 +536,8 @@ namespace Common.model
         }
 
         /// <summary>
-        /// Leaves m_alarmSens and m_currSize unchanged, and also leaves the calculated consumer
-        /// maps and time map as they are.
+        /// Empties the raw and calculated lists and resets their counts; leaves the calculated
+        /// consumer maps and time map as they are.
         /// </summary>
         public void clearAllArrays()
         {
@@ -548,6 +546,8 @@ namespace Common.model
                 m_listSens1.Clear();
                 m_listSens2.Clear();
                 m_listSens3.Clear();
+                m_alarmSens.Clear();
+                m_currSize = 0;
                 m_calculatedTime.Clear();
                 m_calculatedSize = 0;
                 m_sensorMap.Clear();
