@@ -98,5 +98,17 @@ namespace Common {
                 this["lastArduinoEyeCom"] = (object)value;
             }
         }
+
+        [UserScopedSetting]
+        [DebuggerNonUserCode]
+        [DefaultSettingValue("ws://localhost:8765/")]
+        public string remoteServer {
+            get {
+                return (string)this["remoteServer"];
+            }
+            set {
+                this["remoteServer"] = (object)value;
+            }
+        }
     }
 }

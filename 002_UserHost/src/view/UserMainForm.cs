@@ -95,6 +95,34 @@ namespace UserHost.view {
 				initConnection();
 			}
 		}
+		/// <summary>
+		/// Opens a new reader on the selected port at the address in the "Addr." box, a remote
+		/// support one when that box is ticked, and connects it on its own thread.
+		/// </summary>
+		void initConnection() {
+			ushort addr;
+			if (ushort.TryParse(addressTextBox.Text, out addr)) {
+				m_addr = addr;
+			}
+			// The new reader starts at this address, so the tick must not set it again while
+			// connect() is still opening the port.
+			isReloadModbus = false;
+			lock (this) {
+				if (remoteControlCB.Checked) {
+					remotePwdValue = new Random().Next(1000, 10000);
+					remotePasswordLabel.Text = remotePwdValue.ToString();
+					m_reader = new WebSocketModbusSlave((string)comCombo.SelectedItem, m_baudRate, m_model,
+						m_addr, m_FieldMap, m_logicalMap, remotePwdValue);
+				} else {
+					remotePasswordLabel.Text = "";
+					m_reader = new ModbusReader((string)comCombo.SelectedItem, m_baudRate, m_model,
+						m_addr, m_FieldMap, m_logicalMap);
+				}
+				Thread connectThread = new Thread(m_reader.connect);
+				connectThread.IsBackground = true;
+				connectThread.Start();
+			}
+		}
 		void UserFormLoad(object sender, EventArgs e) {
 			networkStatusTimer.Tick += networkPingTimer_Tick;
 		}
