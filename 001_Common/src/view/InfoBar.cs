@@ -24,7 +24,7 @@ namespace Common.view
             detectorLabel.Dock = DockStyle.Top;
             Controls.Add(detectorLabel);
             Controls.Add(versionLabel);
-            Width = 220;
+            Width = 260;
         }
 
         public void setVersion(string version)
