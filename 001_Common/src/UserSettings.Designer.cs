@@ -110,5 +110,16 @@ namespace Common {
                 this["remoteServer"] = (object)value;
             }
         }
+
+        /// <summary>
+        /// Mono saves a setting that still holds its default as an empty value, which is read back
+        /// in place of the default; setting each one first saves its value.
+        /// </summary>
+        public override void Save() {
+            foreach (SettingsProperty property in Properties) {
+                this[property.Name] = this[property.Name];
+            }
+            base.Save();
+        }
     }
 }
