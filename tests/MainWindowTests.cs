@@ -243,7 +243,7 @@ namespace Tests
                 Assert.True(Ui.WaitFor(() => Math.Abs((setter.getLastTime() - DateTime.Now).TotalSeconds) < 3, 3));
             }
         }
-    
+
         [Fact]
         public void RemoteSupportServesTheServersRequestsWhileTicked()
         {
@@ -252,28 +252,35 @@ namespace Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
-            using (Process server = Process.Start(info))
-            using (Sensor sensor = new Sensor("DT200.txt"))
-            using (UserMainForm form = Connected())
+            Process server = Process.Start(info);
+            try
             {
-                server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-                server.BeginOutputReadLine();
-                UserSettings.Default.remoteServer = "ws://localhost:8766/";
-                Ui.Get<CheckBox>(form, "remoteControlCB").Checked = true;
-                Panel light = Ui.Get<Panel>(form, "remoteConnectionIndicator");
-                Assert.True(Ui.WaitFor(() => light.BackColor == Color.LawnGreen && lines.Count >= 6, 15));
-                string password = Ui.Get<Label>(form, "remotePasswordLabel").Text;
-                Assert.Matches("^[0-9]{4}$", password);
-                lock (lines)
+                using (Sensor sensor = new Sensor("DT200.txt"))
+                using (UserMainForm form = Connected())
                 {
-                    Assert.Equal(new[] { "slave connected, password " + password, "1:4:0:2 -> registers 21572 12338",
-                        "1:6:103:45 -> written", "1:7:0:0 -> exception code 1", "9:3:0:1 -> exception code 4" }, lines.GetRange(1, 5));
-                }
-                Assert.True(sensor.Wrote("wrote 103: [45]"));
+                    server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+                    server.BeginOutputReadLine();
+                    UserSettings.Default.remoteServer = "ws://localhost:8766/";
+                    Assert.True(Ui.WaitFor(() => lines.Count > 0, 10));
+                    Ui.Get<CheckBox>(form, "remoteControlCB").Checked = true;
+                    Panel light = Ui.Get<Panel>(form, "remoteConnectionIndicator");
+                    Assert.True(Ui.WaitFor(() => light.BackColor == Color.LawnGreen && lines.Count >= 6, 15));
+                    string password = Ui.Get<Label>(form, "remotePasswordLabel").Text;
+                    Assert.Matches("^[0-9]{4}$", password);
+                    lock (lines)
+                    {
+                        Assert.Equal(new[] { "slave connected, password " + password, "1:4:0:2 -> registers 21572 12338",
+                            "1:6:103:45 -> written", "1:7:0:0 -> exception code 1", "9:3:0:1 -> exception code 4" }, lines.GetRange(1, 5));
+                    }
+                    Assert.True(sensor.Wrote("wrote 103: [45]"));
 
-                Ui.Get<CheckBox>(form, "remoteControlCB").Checked = false;
-                Assert.True(Ui.WaitFor(() => light.BackColor == Color.Red && lines.Contains("slave disconnected"), 5));
-                Assert.True(Ui.WaitFor(() => PortGreen(form), 5));
+                    Ui.Get<CheckBox>(form, "remoteControlCB").Checked = false;
+                    Assert.True(Ui.WaitFor(() => light.BackColor == Color.Red && lines.Contains("slave disconnected"), 5));
+                    Assert.True(Ui.WaitFor(() => PortGreen(form), 5));
+                }
+            }
+            finally
+            {
                 server.Kill();
             }
         }

@@ -35,6 +35,8 @@ while (true)
     Console.WriteLine("slave connected, password " + context.Request.QueryString["password"]);
     try
     {
+        // The slave opens its sensor port while its link comes up; give it a moment.
+        Thread.Sleep(1000);
         foreach (string request in requests)
         {
             byte[] frame = Encode(request);

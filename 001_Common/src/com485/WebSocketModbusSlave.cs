@@ -37,26 +37,16 @@ namespace Common.com485
         }
 
         /// <summary>
-        /// Opens the link to the remote support server and serves it on its own thread, then
-        /// connects to the sensor as ModbusReader does. Without the link the sensor is still
-        /// connected.
+        /// Opens the link to the remote support server and serves it on its own thread, while
+        /// this one connects to the sensor as ModbusReader does. Without the link the sensor is
+        /// still connected.
         /// </summary>
         public override void connect()
         {
-            try
-            {
-                m_socket = new ClientWebSocket();
-                Uri server = new Uri(UserSettings.Default.remoteServer + "?password=" + m_password);
-                m_socket.ConnectAsync(server, CancellationToken.None).Wait();
-                s_openSocket = m_socket;
-                Thread serveThread = new Thread(serve);
-                serveThread.IsBackground = true;
-                serveThread.Start(m_socket);
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("Remote support server not reached: " + e.Message);
-            }
+            m_socket = new ClientWebSocket();
+            Thread serveThread = new Thread(serve);
+            serveThread.IsBackground = true;
+            serveThread.Start(m_socket);
             base.connect();
         }
 
@@ -84,6 +74,9 @@ namespace Common.com485
             byte[] buffer = new byte[512];
             try
             {
+                Uri server = new Uri(UserSettings.Default.remoteServer + "?password=" + m_password);
+                socket.ConnectAsync(server, CancellationToken.None).Wait();
+                s_openSocket = socket;
                 while (socket.State == WebSocketState.Open)
                 {
                     MemoryStream message = new MemoryStream();
@@ -103,7 +96,7 @@ namespace Common.com485
             }
             catch (Exception e)
             {
-                Console.WriteLine("Remote support link closed: " + e.Message);
+                Console.WriteLine("Remote support link closed or not reached: " + e.Message);
             }
         }
 
