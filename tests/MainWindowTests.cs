@@ -86,6 +86,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SelectedPortIsSavedAndRestoredAtTheNextStart()
+        {
+            using (new Sensor("DT100.txt"))
+            {
+                UserSettings.Default.lastCom = "-1";
+                using (UserMainForm form = Open())
+                {
+                    ComboBox combo = Ui.Get<ComboBox>(form, "comCombo");
+                    Assert.True(Ui.WaitFor(() => combo.Items.Contains(Sensor.Port), 5));
+                    Assert.Null(combo.SelectedItem);
+                    combo.SelectedItem = Sensor.Port;
+                }
+                Assert.Equal(Sensor.Port, UserSettings.Default.lastCom);
+                using (UserMainForm form = Open())
+                {
+                    ComboBox combo = Ui.Get<ComboBox>(form, "comCombo");
+                    Assert.True(Ui.WaitFor(() => Sensor.Port.Equals(combo.SelectedItem), 5));
+                }
+            }
+        }
+
+        [Fact]
         public void ConnectReadsModelAndFillsOneRowPerField()
         {
             using (new Sensor("DT200.txt"))
