@@ -54,6 +54,7 @@ namespace Tests
             Stop();
             if (!m_line.HasExited) m_line.Kill();
             m_line.WaitForExit();
+            File.Delete(Port);
         }
 
         private Process Start(string file, string args)
@@ -120,11 +121,6 @@ namespace Tests
                 if (f != null) return (T)f.GetValue(o);
             }
             throw new MissingFieldException(name);
-        }
-
-        public static object Call(object o, string name, params object[] args)
-        {
-            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
         }
 
         /// <summary>Answers the next message box with the given button; returns its text when shown.</summary>

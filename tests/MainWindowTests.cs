@@ -39,7 +39,7 @@ namespace Tests
             return Ui.Get<Panel>(form, "portConPanel").BackColor == Color.LawnGreen;
         }
 
-        static UserMainForm Connected(string image = "DT200.txt")
+        static UserMainForm Connected()
         {
             UserMainForm form = Open();
             Connect(form);
@@ -91,6 +91,7 @@ namespace Tests
             using (new Sensor("DT100.txt"))
             {
                 UserSettings.Default.lastCom = "-1";
+                UserSettings.Default.Save();
                 using (UserMainForm form = Open())
                 {
                     ComboBox combo = Ui.Get<ComboBox>(form, "comCombo");
@@ -98,6 +99,7 @@ namespace Tests
                     Assert.Null(combo.SelectedItem);
                     combo.SelectedItem = Sensor.Port;
                 }
+                UserSettings.Default.Reload();
                 Assert.Equal(Sensor.Port, UserSettings.Default.lastCom);
                 using (UserMainForm form = Open())
                 {
@@ -326,6 +328,7 @@ namespace Tests
             {
                 Assert.False(Ui.Get<TabControl>(form, "tabControl1").TabPages.Contains(Ui.Get<TabPage>(form, "tabMonitor")));
                 Assert.False(Ui.Get<Button>(form, "videoRecordingBtn").Visible);
+                Assert.True(Tab(form).Visible);
             }
         }
 

@@ -159,6 +159,7 @@ namespace UserHost.view {
 				} else {
 					videoRecordingBtn.Hide();
 					if (tabControl1.TabPages.Contains(tabMonitor)) {
+						tabControl1.SelectedTab = tabConfig;
 						tabControl1.TabPages.Remove(tabMonitor);
 					}
 				}
