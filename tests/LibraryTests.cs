@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 using Common.com485;
 using Common.model;
 using Xunit;
@@ -91,6 +92,25 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedPortIsReportedAndTheReaderWritesChangesOnceConnectedAgain()
+        {
+            bool failed = false;
+            model.Changed += (s, e) => failed |= e == null;
+            ModbusReader serial = new ModbusReader(Sensor.Port, 9600, model, 1, UserFields.modbusMap, UserFields.logicalMap);
+            serial.connect();
+            Assert.True(failed);
+            using (Sensor line = new Sensor("DT100.txt"))
+            {
+                serial.close();
+                new Thread(serial.connect) { IsBackground = true }.Start();
+                Assert.True(Ui.WaitFor(() => !"".Equals(model.getModbusParameter((int)UserFields.logicalFieldsEnum.ALARM_DELAY)), 5));
+                model.writeModifiedRegisters(new Hashtable { { (int)UserFields.logicalFieldsEnum.ALARM_DELAY, 45 } });
+                Assert.True(Ui.WaitFor(() => line.Wrote("wrote 103: [45]"), 5));
+                serial.close();
+            }
+        }
+
+        [Fact]
         public void BlocksSplitPastGapsOf15AndSpansOver120()
         {
             reader.readRegisters(1, Map(Field(1, 0, MetaField.registerType.INT), Field(2, 16, MetaField.registerType.INT),
@@ -105,7 +125,9 @@ namespace Tests
         {
             MetaField locked = Field(2, 5, MetaField.registerType.INT);
             locked[MetaField.modbusFields.PROTECTED] = 1;
-            Hashtable values = reader.readRegisters(1, Map(Field(1, 0, MetaField.registerType.INT), locked));
+            MetaField lockedInput = Field(3, 7, MetaField.registerType.INT, 0, true);
+            lockedInput[MetaField.modbusFields.PROTECTED] = 1;
+            Hashtable values = reader.readRegisters(1, Map(Field(1, 0, MetaField.registerType.INT), locked, lockedInput));
             Assert.False(values.ContainsKey(2));
             Assert.Equal(new[] { "3:0:1" }, sensor.requests);
         }
@@ -216,8 +238,30 @@ namespace Tests
 
             model.clearAllArrays();
             model.EnqeueRawSensors(6, 60, 600, 0);
+            new SensorModel().EnqeueRawSensors(7, 70, 700, 0);
             Assert.Equal(new ArrayList { 6 }, model.getSensorArray(1));
-            Assert.Single(SensorModel.m_alarmSens);
+            Assert.Single(model.m_alarmSens);
+        }
+
+        [Fact]
+        public void ConsumersRegisterWhileSamplesArrive()
+        {
+            Exception failure = null;
+            bool done = false;
+            Thread enqueuer = new Thread(() =>
+            {
+                try { while (!done) model.EnqeueRawSensors(1, 2, 3, 4); }
+                catch (Exception e) { failure = e; }
+            });
+            enqueuer.Start();
+            for (int id = 0; id < 2000 && failure == null; id++)
+            {
+                model.getAllSensorIncrArray(id);
+                model.getSensorIncrArray(-id - 1, 0);
+            }
+            done = true;
+            enqueuer.Join();
+            Assert.Null(failure);
         }
 
         [Fact]

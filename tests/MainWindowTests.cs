@@ -314,6 +314,7 @@ namespace Tests
         {
             UserSettings.Default.userName = "user";
             UserSettings.Default.password = "password";
+            Control.CheckForIllegalCrossThreadCalls = true;
             using (new Sensor("DT200.txt"))
             using (UserMainForm form = Connected())
             {
@@ -323,6 +324,7 @@ namespace Tests
                 Assert.True(Ui.Get<TabControl>(form, "tabControl1").TabPages.Contains(Ui.Get<TabPage>(form, "tabMonitor")));
                 Assert.True(Ui.Get<Button>(form, "videoRecordingBtn").Visible);
             }
+            Control.CheckForIllegalCrossThreadCalls = false;
             using (new Sensor("DT100.txt"))
             using (UserMainForm form = Connected())
             {

@@ -127,6 +127,10 @@ namespace Common.com485
                 m_port = new SerialPort(m_com, m_baudRate, Parity.None, 8, StopBits.One);
                 // Every new connection starts with protected registers locked again.
                 m_readProtected = true;
+                // close() stops listening for model changes, so a reader connected again listens
+                // once more, without a second subscription.
+                m_model.Written -= modelChanged;
+                m_model.Written += modelChanged;
                 m_model.tryingSerialConnection();
                 m_port.Open();
                 m_modbusImp = new ModbusImpl(ModbusSerialMaster.CreateRtu(m_port), m_addr);
@@ -146,6 +150,9 @@ namespace Common.com485
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
+                // A port that does not open, or fails while open, marks the model as not modbus,
+                // as a failed init does.
+                m_model.setNotModBus();
             }
         }
 
@@ -531,11 +538,13 @@ namespace Common.com485
                         break;
                 }
             }
-            // This final read always runs, even when every field was skipped as protected or the
-            // list is empty. In that case startAdd is still 0xffff and the count is computed from
-            // the reset values.
-            registerBlock = modbusReaderFunc(address, (UInt16)startAdd, (UInt16)(currentAdd - startAdd));
-            processRegisterBlock(registerResultMap, startAdd, fieldSet, registerBlock);
+            // The final block is read only when it holds a field; when every remaining field was
+            // skipped as protected, startAdd is still the 0xffff empty marker.
+            if (fieldSet.Count > 0)
+            {
+                registerBlock = modbusReaderFunc(address, (UInt16)startAdd, (UInt16)(currentAdd - startAdd));
+                processRegisterBlock(registerResultMap, startAdd, fieldSet, registerBlock);
+            }
            
             // The model is updated only when at least one value was decoded, so an empty read
             // never clears it.

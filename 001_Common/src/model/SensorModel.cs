@@ -31,23 +31,22 @@ namespace Common.model
         public static Dictionary<uint, ArrayList> m_logTimeEntries = new Dictionary<uint, ArrayList>();
 
         /// <summary>
-        /// Static lists are replaced by each new SensorModel, so the last constructed instance owns
-        /// the raw buffers that every instance reads.
+        /// Each SensorModel owns its raw buffers, so two connected sensors never share them.
         /// </summary>
-        public static ArrayList m_listSens1;
-        public static ArrayList m_listSens2;
-        public static ArrayList m_listSens3;
-        public static ArrayList m_alarmSens;
+        public ArrayList m_listSens1;
+        public ArrayList m_listSens2;
+        public ArrayList m_listSens3;
+        public ArrayList m_alarmSens;
 
-        public static ArrayList m_SenseTime;
+        public ArrayList m_SenseTime;
 
         public int m_numOfCalcultedValue;
         /// <summary>
         /// Indexed by CalculatedType. ALARM holds one list; every other type holds three, one per
         /// sensor channel.
         /// </summary>
-        public static ArrayList[][] m_calculatedArrOfArr;
-        public static ArrayList m_calculatedTime;
+        public ArrayList[][] m_calculatedArrOfArr;
+        public ArrayList m_calculatedTime;
         /// <summary>
         /// One Hashtable per CalculatedType, keyed by consumer id. Each value is an ArrayList[]
         /// that collects values added since that consumer last drained it.
@@ -585,16 +584,17 @@ namespace Common.model
         /// </summary>
         public ArrayList getSensorIncrArray(int id, int i)
         {
-            if (m_sensorMap[id] == null){
-                ArrayList[] newArray = new ArrayList[] { new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList() };
-                m_sensorMap[id] = newArray;
-            }
-
-            ArrayList[] currentMap = (ArrayList[])m_sensorMap[id];
-
             ArrayList retVal;
+            // The id is registered under the lock, because the enqueue methods enumerate the map.
             lock (this)
             {
+                if (m_sensorMap[id] == null){
+                    ArrayList[] newArray = new ArrayList[] { new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList() };
+                    m_sensorMap[id] = newArray;
+                }
+
+                ArrayList[] currentMap = (ArrayList[])m_sensorMap[id];
+
                 switch (i)
                 {
                     case 0:
@@ -629,25 +629,26 @@ namespace Common.model
         {
             ArrayList[] retVal = new ArrayList[5];
 
-            if (m_sensorMap[id] == null)
-            {
-                ArrayList[] newArray = new ArrayList[] { new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList() };
-                m_sensorMap[id] = newArray;
-            }
-
-            if (m_calculatedTimeMap[id] == null)
-            {
-                m_calculatedTimeMap[id] = new ArrayList();
-            }
-
-            ArrayList[] currentMap = (ArrayList[])m_sensorMap[id];
-            // Because && binds tighter than ||, this reads: empty channel 1, or no entry at all.
-            if (currentMap != null && currentMap[0].Count == 0 || currentMap == null)
-            {
-                return null;
-            }
+            // The id is registered under the lock, because the enqueue methods enumerate the maps.
             lock (this)
             {
+                if (m_sensorMap[id] == null)
+                {
+                    ArrayList[] newArray = new ArrayList[] { new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList() };
+                    m_sensorMap[id] = newArray;
+                }
+
+                if (m_calculatedTimeMap[id] == null)
+                {
+                    m_calculatedTimeMap[id] = new ArrayList();
+                }
+
+                ArrayList[] currentMap = (ArrayList[])m_sensorMap[id];
+                // Because && binds tighter than ||, this reads: empty channel 1, or no entry at all.
+                if (currentMap != null && currentMap[0].Count == 0 || currentMap == null)
+                {
+                    return null;
+                }
                 retVal[0] = currentMap[0];
                 currentMap[0] = new ArrayList();
                 retVal[1] = currentMap[1];

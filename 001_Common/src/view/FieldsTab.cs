@@ -880,7 +880,8 @@ namespace Common.view
                                 case MetaField.fieldType.OPTION:
                                     try
                                     {
-                                        param.Add("value", Convert.ToUInt16(val).ToString());
+                                        // Signed, as import parses these types with short.Parse.
+                                        param.Add("value", Convert.ToInt16(val).ToString());
                                     }
                                     catch (Exception)
                                     {

@@ -168,8 +168,10 @@ namespace UserHost.view {
 				addressTextBox.Enabled = true;
 			}
 			if (isModelChanged) {
-				readModel();
+				// Cleared first, so a change that arrives while readModel runs is shown on the
+				// next tick.
 				isModelChanged = false;
+				readModel();
 			}
 
 			if (m_model.ip != null && tcpPingAlive) {
@@ -231,28 +233,41 @@ namespace UserHost.view {
 		void pingTcp() {
 			try {
 				if (m_model.ip != null) {
-					Ping sender = new Ping();
-					// The all-zero address means the device has no IP yet, so it is reported as
-					// down without sending a ping.
-					if (m_model.ip.ToString().CompareTo("0.0.0.0") != 0) {
-						PingReply reply = sender.Send(m_model.ip);
-						if (reply.Status == IPStatus.Success) {
-							tcpConnPanel.BackColor = Color.LawnGreen;
-							tcpPingAlive = true;
+					using (Ping sender = new Ping()) {
+						// The all-zero address means the device has no IP yet, so it is reported as
+						// down without sending a ping.
+						if (m_model.ip.ToString().CompareTo("0.0.0.0") != 0) {
+							PingReply reply = sender.Send(m_model.ip);
+							if (reply.Status == IPStatus.Success) {
+								showTcp(Color.LawnGreen);
+								tcpPingAlive = true;
+							} else {
+								showTcp(Color.Red);
+								tcpPingAlive = false;
+							}
 						} else {
-							tcpConnPanel.BackColor = Color.Red;
+							showTcp(Color.Red);
 							tcpPingAlive = false;
 						}
-					} else {
-						tcpConnPanel.BackColor = Color.Red;
-						tcpPingAlive = false;
 					}
 				} else {
-					tcpConnPanel.BackColor = Color.Red;
+					showTcp(Color.Red);
 					tcpPingAlive = false;
 				}
 			} catch (Exception) {
-				tcpConnPanel.BackColor = Color.Red;
+				tcpPingAlive = false;
+				showTcp(Color.Red);
+			}
+		}
+
+		/// <summary>
+		/// pingTcp runs on its own thread, so the light is set on the UI thread; once the window
+		/// is gone there is nothing to set.
+		/// </summary>
+		void showTcp(Color color) {
+			try {
+				BeginInvoke((MethodInvoker)delegate { tcpConnPanel.BackColor = color; });
+			} catch (InvalidOperationException) {
 			}
 		}
 
@@ -290,9 +305,9 @@ namespace UserHost.view {
 				lock (this) {
 					if (resetFieldMap) {
 						Hashtable tf = m_reader.getFieldMap();
-						// The reader has no field map yet; resetFieldMap stays true so building is
-						// retried on the next tick.
-						if (tf == null) { return; }
+						// The reader has no field map yet; resetFieldMap and isModelChanged stay true
+						// so building is retried on the next tick.
+						if (tf == null) { isModelChanged = true; return; }
 						Hashtable hashpop = new Hashtable();
 						foreach (int k in tf.Keys) {
 							if (UserFields.modbusMap[k] != null) {
@@ -396,8 +411,13 @@ namespace UserHost.view {
 			//Poll to get all the com port options
 			string items = String.Join(",", SerialPort.GetPortNames());
 			if (!items.Equals(comItems)) {
+				object selected = comCombo.SelectedItem;
 				comCombo.Items.Clear();
 				comCombo.Items.AddRange(SerialPort.GetPortNames());
+				// A port that is still there stays selected.
+				if (selected != null && comCombo.Items.Contains(selected)) {
+					comCombo.SelectedItem = selected;
+				}
 				// The saved port is restored only on the first fill, so a user's later choice is
 				// not overwritten.
 				if (comItems == null) {
@@ -413,7 +433,9 @@ namespace UserHost.view {
 		}
 
         private void comCombo_SelectedIndexChanged(object sender, EventArgs e) {
-            // Saving on every selection change also stores the port restored at start-up.
+            // Saving on every selection change also stores the port restored at start-up. The
+            // empty selection while the list is refilled is not saved.
+            if (comCombo.SelectedItem == null) { return; }
             Common.UserSettings.Default.lastCom = (String) comCombo.SelectedItem;
             Common.UserSettings.Default.Save();
         }
