@@ -141,7 +141,7 @@ namespace Common.com485
                 // ends the wait.
                 while (m_port.IsOpen)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
 
                 m_port.Close();
@@ -336,10 +336,9 @@ namespace Common.com485
             }
 
             Hashtable newFieldMap = new Hashtable();
-            Hashtable original = fieldMap;
             foreach (int key in init.Keys)
             {
-                MetaField f = (MetaField)original[key];
+                MetaField f = (MetaField)fieldMap[key];
                 // Logical ids with no MetaField in the field map are dropped.
                 if (f != null)
                 {
@@ -422,11 +421,11 @@ namespace Common.com485
                 // with 03 (holding registers).
                 if (mf[MetaField.modbusFields.IS_READ_ONLY] != null && (int)mf[MetaField.modbusFields.IS_READ_ONLY] == 1)
                 {
-                    inputRegisterFields.Add((MetaField)kvp.Value);
+                    inputRegisterFields.Add(mf);
                 }
                 else
                 {
-                    holdingRegisterFields.Add((MetaField)kvp.Value);
+                    holdingRegisterFields.Add(mf);
                 }
             }
             if (holdingRegisterFields.Count > 0)
@@ -578,9 +577,9 @@ namespace Common.com485
                         // each word goes in host byte order. For example, registers {0x0000,
                         // 0x3F80} decode to 1.0f on a little-endian host.
                         byte[] floatbytes = new byte[4];
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd]), 0,
                             floatbytes, 0, 2);
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd + 1]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd + 1]), 0,
                             floatbytes, 2, 2);
                         // The same word order is used for INT32, UINT32 and IPV4 below, and it
                         // matches how writeRegister splits values.
@@ -593,32 +592,32 @@ namespace Common.com485
                         break;
 
                     case MetaField.registerType.UINT:
-                        h[key] = (ushort)registerBlock[currentAdd];
+                        h[key] = registerBlock[currentAdd];
                         break;
 
                     case MetaField.registerType.INT32:
                         byte[] i32bytes = new byte[4];
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd]), 0,
                                         i32bytes, 0, 2);
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd + 1]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd + 1]), 0,
                             i32bytes, 2, 2);
                         h[key] = BitConverter.ToInt32(i32bytes, 0);
                         break;
 
                     case MetaField.registerType.UINT32:
                         byte[] ui32bytes = new byte[4];
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd]), 0,
                                         ui32bytes, 0, 2);
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd + 1]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd + 1]), 0,
                             ui32bytes, 2, 2);
                         h[key] = BitConverter.ToUInt32(ui32bytes, 0);
                         break;
 
                     case MetaField.registerType.IPV4:
                         byte[] ipbytes = new byte[4];
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd]), 0,
                             ipbytes, 0, 2);
-                        Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[currentAdd + 1]), 0,
+                        Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[currentAdd + 1]), 0,
                                         ipbytes, 2, 2);
                         // The IP address is kept as its four raw bytes and is not converted to a
                         // string.
@@ -653,13 +652,13 @@ namespace Common.com485
             int count = 0;
             // Copies length/2 registers, two bytes each. Registers past the end of the block are
             // left as zero bytes, and a final odd byte stays zero.
-            for (int i = currentAdd; i < (int)currentAdd + length / 2; ++i)
+            for (int i = currentAdd; i < currentAdd + length / 2; ++i)
             {    
                 // This guards against a block shorter than the field and against writing two bytes
                 // into a one-byte tail.
                 if (i < registerBlock.Length && count + 1 < ascBytes.Length)
                 {
-                    Buffer.BlockCopy(BitConverter.GetBytes((UInt16)registerBlock[i]), 0,
+                    Buffer.BlockCopy(BitConverter.GetBytes(registerBlock[i]), 0,
                         ascBytes, count, 2);
                 }
                 count += 2;
@@ -670,38 +669,38 @@ namespace Common.com485
         public float readFloat(ushort[] u, int offset)
         {
             byte[] floatBytes = new byte[4];
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset]), 0, floatBytes, 0, 2);
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset + 1]), 0, floatBytes, 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset]), 0, floatBytes, 0, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset + 1]), 0, floatBytes, 2, 2);
             return BitConverter.ToSingle(floatBytes, 0);
         }
 
         public int readInt32(ushort[] u, int offset)
         {
             byte[] int32Bytes = new byte[4];
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset]), 0, int32Bytes, 0, 2);
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset + 1]), 0, int32Bytes, 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset]), 0, int32Bytes, 0, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset + 1]), 0, int32Bytes, 2, 2);
             return BitConverter.ToInt32(int32Bytes, 0);
         }
 
         public uint readUInt32(ushort[] u, int offset)
         {
             byte[] u32bytes = new byte[4];
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset]), 0, u32bytes, 0, 2);
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset + 1]), 0, u32bytes, 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset]), 0, u32bytes, 0, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset + 1]), 0, u32bytes, 2, 2);
             return BitConverter.ToUInt32(u32bytes, 0);
         }
 
         public UInt16 readUInt16(ushort[] u, int offset)
         {
             byte[] u16bytes = new byte[2];
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset]), 0, u16bytes, 0, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset]), 0, u16bytes, 0, 2);
             return BitConverter.ToUInt16(u16bytes, 0);
         }
 
         public Int16 readInt16(ushort[] u, int offset)
         {
             byte[] i16bytes = new byte[2];
-            Buffer.BlockCopy(BitConverter.GetBytes((UInt16)u[offset]), 0, i16bytes, 0, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(u[offset]), 0, i16bytes, 0, 2);
             return BitConverter.ToInt16(i16bytes, 0);
         }
 
@@ -758,8 +757,7 @@ namespace Common.com485
         {
             try
             {
-                Hashtable resultHash = readRegisters(addr, monitorFields);
-                return resultHash;
+                return readRegisters(addr, monitorFields);
             }
             catch (Exception)
             {
@@ -970,7 +968,7 @@ namespace Common.com485
         /// <param name="len"></param>
         protected virtual UInt16[] ReadHoldingRegisters(UInt16 modbusAddr, UInt16 len)
         {
-            return ReadHoldingRegisters((UInt16)m_addr, modbusAddr, len);
+            return ReadHoldingRegisters(m_addr, modbusAddr, len);
         }
 
         /// <summary>
@@ -1034,7 +1032,7 @@ namespace Common.com485
         /// <param name="len"></param>
         protected virtual UInt16[] ReadInputRegisters(UInt16 modbusAddr, UInt16 len)
         {
-            return ReadInputRegisters((UInt16)m_addr, modbusAddr, len);
+            return ReadInputRegisters(m_addr, modbusAddr, len);
         }
 
         /// <summary>
@@ -1083,7 +1081,7 @@ namespace Common.com485
             }
         }
 
-        public class MosbusAddrComparer : IComparer
+        public class ModbusAddrComparer : IComparer
         {
             public int Compare(object x, object y) // x and y are set to us to MetaField
             {
@@ -1149,8 +1147,7 @@ namespace Common.com485
             {
                 lock (this)
                 {
-                    UInt16[] ret = m_master.ReadHoldingRegisters((byte)addr, modbusAddr, len);
-                    return ret;
+                    return m_master.ReadHoldingRegisters((byte)addr, modbusAddr, len);
                 }
             }
             public UInt16[] ReadInputRegisters(UInt16 modbusAddr, UInt16 len)
@@ -1164,8 +1161,7 @@ namespace Common.com485
             {
                 lock (this)
                 {
-                    UInt16[] ret = m_master.ReadInputRegisters((byte)addr, modbusAddr, len);
-                    return ret;
+                    return m_master.ReadInputRegisters((byte)addr, modbusAddr, len);
                 }
             }
             public void setAddress(ushort addr)
