@@ -65,7 +65,7 @@ namespace Common.model
 
         public event EdiEyeEventHandler EdiEye;
 
-        public System.Net.IPAddress ip { get; set; }
+        public IPAddress ip { get; set; }
 
         public Hashtable modelMetadata { get; set; }
 
@@ -751,7 +751,7 @@ namespace Common.model
 
         /// <summary>
         /// Serial mode: bit 0x20 of the last ALARM value means an alarm, and at least two samples
-        /// are needed. For example, 36 (0x24) is an alarm and 4 is not. Modbus mode: register 1280
+        /// are needed. For example, 36 (0x24) is an alarm and 4 is not. Modbus mode: ALARM_STATUS
         /// must hold a boxed short.
         /// </summary>
         public bool isAlarm()
@@ -774,7 +774,7 @@ namespace Common.model
                 }
                 else
                 {
-                    return (short)modbusParameterMap[1280] == 1;
+                    return (short)modbusParameterMap[(int)UserFields.logicalFieldsEnum.ALARM_STATUS] == 1;
                 }
             }
         }
@@ -799,9 +799,9 @@ namespace Common.model
             for (int i = 0; i < mapArray.Length; i++)
             {
                 // Every element is written to the same DIAGNOSTICS_MODE key, so only the last one
-                // remains. The debug line prints the address 0xF000 plus 2 times i.
+                // remains. The debug line prints the address c_mapAddr plus 2 times i.
                 modbusParameterMap[ModbusTypesEnum.DIAGNOSTICS_MODE] = mapArray[i];
-                Debug.WriteLine((0xF000 + i * 2).ToString("X4") + "=" + mapArray[i]);
+                Debug.WriteLine((ModbusReader.c_mapAddr + i * 2).ToString("X4") + "=" + mapArray[i]);
             }
             m_isModbus = true;
         }
