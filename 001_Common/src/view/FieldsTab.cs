@@ -46,7 +46,7 @@ namespace Common.view
         private ToolTip revertTT;
         private ToolTip saveTT;
         private SplitContainer configureSplitContainer;
-        private Panel actionPAnel;
+        private Panel actionPanel;
         private GroupBox groupBox8;
         private Button exportButton;
         private Button importButton;
@@ -327,7 +327,7 @@ namespace Common.view
                             }
                             catch (Exception)
                             {
-                                val = unchecked((UInt32)0xffffffff);
+                                val = 0xffffffff;
                                 res = "Invalid";
                             }
                             TextBox uInt32TextBox = (TextBox)entry.Value;
@@ -485,7 +485,7 @@ namespace Common.view
                             try
                             {
                                 byte[] data = (byte[])fields[key];
-                                hexStr = System.BitConverter.ToString(data);
+                                hexStr = BitConverter.ToString(data);
                             }
                             catch (Exception err)
                             {
@@ -981,7 +981,7 @@ namespace Common.view
                 MessageBox.Show(err.Message, "Failed to import parameter file", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
-        private void revertButton1Click(Object sender, EventArgs e)
+        private void revertButtonClick(Object sender, EventArgs e)
         {
             // Rebinding with the model values makes the reset text match the snapshots, which
             // clears the bold state of every field that gets a value.
@@ -1019,7 +1019,7 @@ namespace Common.view
         private void InitializeComponent()
         {
             this.configureSplitContainer = new SplitContainer();
-            this.actionPAnel = new Panel();
+            this.actionPanel = new Panel();
             this.groupBox8 = new GroupBox();
             this.exportButton = new Button();
             this.importButton = new Button();
@@ -1030,7 +1030,7 @@ namespace Common.view
             this.configureSplitContainer.Panel1.SuspendLayout();
             this.configureSplitContainer.Panel2.SuspendLayout();
             this.configureSplitContainer.SuspendLayout();
-            this.actionPAnel.SuspendLayout();
+            this.actionPanel.SuspendLayout();
             this.groupBox8.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -1041,22 +1041,22 @@ namespace Common.view
             this.configureSplitContainer.Location = new Point(0, 0);
             this.configureSplitContainer.Name = "configureSplitContainer";
             this.configureSplitContainer.Orientation = Orientation.Horizontal;
-            this.configureSplitContainer.Panel1.Controls.Add(this.actionPAnel);
+            this.configureSplitContainer.Panel1.Controls.Add(this.actionPanel);
             this.configureSplitContainer.Panel2.Controls.Add(this.modbusUserFields);
             this.configureSplitContainer.Size = new Size(1013, 667);
             this.configureSplitContainer.SplitterDistance = 60;
             this.configureSplitContainer.TabIndex = 17;
             // 
-            // actionPAnel
+            // actionPanel
             // 
-            this.actionPAnel.Controls.Add(this.groupBox8);
-            this.actionPAnel.Controls.Add(this.saveButton);
-            this.actionPAnel.Controls.Add(this.revertButton);
-            this.actionPAnel.Dock = DockStyle.Fill;
-            this.actionPAnel.Location = new Point(0, 0);
-            this.actionPAnel.Name = "actionPAnel";
-            this.actionPAnel.Size = new Size(1013, 60);
-            this.actionPAnel.TabIndex = 0;
+            this.actionPanel.Controls.Add(this.groupBox8);
+            this.actionPanel.Controls.Add(this.saveButton);
+            this.actionPanel.Controls.Add(this.revertButton);
+            this.actionPanel.Dock = DockStyle.Fill;
+            this.actionPanel.Location = new Point(0, 0);
+            this.actionPanel.Name = "actionPanel";
+            this.actionPanel.Size = new Size(1013, 60);
+            this.actionPanel.TabIndex = 0;
             // 
             // groupBox8
             // 
@@ -1111,7 +1111,7 @@ namespace Common.view
             this.revertButton.Size = new Size(40, 40);
             this.revertButton.TabIndex = 14;
             this.revertButton.UseVisualStyleBackColor = true;
-            this.revertButton.Click += new EventHandler(this.revertButton1Click);
+            this.revertButton.Click += new EventHandler(this.revertButtonClick);
             // 
             // modbusUserFields
             // 
@@ -1140,7 +1140,7 @@ namespace Common.view
             this.configureSplitContainer.Panel2.ResumeLayout(false);
             ((ISupportInitialize)(this.configureSplitContainer)).EndInit();
             this.configureSplitContainer.ResumeLayout(false);
-            this.actionPAnel.ResumeLayout(false);
+            this.actionPanel.ResumeLayout(false);
             this.groupBox8.ResumeLayout(false);
             this.ResumeLayout(false);
         }
