@@ -60,12 +60,12 @@ namespace UserHost.view {
 			m_FieldMap = UserFields.modbusMap;
 			m_logicalMap = UserFields.logicalMap;
 
-			Hashtable m_hashpop = new Hashtable();
+			Hashtable nonLogicalFields = new Hashtable();
 			foreach (int k in m_FieldMap.Keys) {
 				MetaField mField = (MetaField)m_FieldMap[k];
 				if (mField[MetaField.modbusFields.LOGICAL_ADDRESS] == null || 
 					(int)mField[MetaField.modbusFields.LOGICAL_ADDRESS] == 0) {
-					m_hashpop[k] = m_FieldMap[k];
+					nonLogicalFields[k] = m_FieldMap[k];
 				}
 			}
 			m_configTab = new FieldsTab(m_model);
@@ -189,8 +189,8 @@ namespace UserHost.view {
 						// User name and password go inside the RTSP URI, so they end up in the
 						// player's address string.
 						livePlayer.VideoUri = new Uri("rtsp://" +
-							Common.view.UserSettingForm.getUserName() +
-							":" + Common.view.UserSettingForm.getPassword() + "@" +
+							UserSettingForm.getUserName() +
+							":" + UserSettingForm.getPassword() + "@" +
 							m_model.ip.ToString() + ":8554/unicast");
 						// Forces RTSP over TCP instead of UDP.
 						livePlayer.VideoOptions = "rtsp_transport=tcp";
@@ -304,26 +304,26 @@ namespace UserHost.view {
 			if (m_model.isModbus()) {
 				lock (this) {
 					if (resetFieldMap) {
-						Hashtable tf = m_reader.getFieldMap();
+						Hashtable readerFieldMap = m_reader.getFieldMap();
 						// The reader has no field map yet; resetFieldMap and isModelChanged stay true
 						// so building is retried on the next tick.
-						if (tf == null) { isModelChanged = true; return; }
-						Hashtable hashpop = new Hashtable();
-						foreach (int k in tf.Keys) {
+						if (readerFieldMap == null) { isModelChanged = true; return; }
+						Hashtable knownFields = new Hashtable();
+						foreach (int k in readerFieldMap.Keys) {
 							if (UserFields.modbusMap[k] != null) {
-								hashpop[k] = tf[k];
+								knownFields[k] = readerFieldMap[k];
 							}
 						}
 						// Get everything that is not logical
-						Hashtable m_hashpop = new Hashtable();
-						foreach (int k in hashpop.Keys) {
+						Hashtable nonLogicalFields = new Hashtable();
+						foreach (int k in knownFields.Keys) {
 							MetaField mField = (MetaField)m_FieldMap[k];
 							if (mField[MetaField.modbusFields.LOGICAL_ADDRESS] == null ||
 								(int)mField[MetaField.modbusFields.LOGICAL_ADDRESS] == 0) {
-								m_hashpop[k] = m_FieldMap[k];
+								nonLogicalFields[k] = m_FieldMap[k];
 							}
 						}
-						m_configTab.createModbusFields(m_hashpop);
+						m_configTab.createModbusFields(nonLogicalFields);
 						resetFieldMap = false;
 					}
 					// Clearing after the push means each change is shown once; both steps run
@@ -344,8 +344,8 @@ namespace UserHost.view {
 			}
 			if (m_model.ip != null) {
 				videoWin = new VideoRecordings(m_model.ip.ToString(), 
-					Common.view.UserSettingForm.getUserName(), 
-					Common.view.UserSettingForm.getPassword());
+					UserSettingForm.getUserName(), 
+					UserSettingForm.getPassword());
 				if (!videoWin.IsDisposed) {
 					videoWin.Show();
 				}
