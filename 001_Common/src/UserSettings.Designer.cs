@@ -7,7 +7,7 @@ namespace Common {
     [CompilerGenerated]
     [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "15.1.0.0")]
     public sealed class UserSettings : ApplicationSettingsBase {
-        private static UserSettings defaultInstance = (UserSettings)Synchronized((SettingsBase)new UserSettings());
+        private static UserSettings defaultInstance = (UserSettings)Synchronized(new UserSettings());
 
         public static UserSettings Default {
             get {
@@ -23,7 +23,7 @@ namespace Common {
                 return (bool)this["IsSyncTime"];
             }
             set {
-                this["IsSyncTime"] = (object)value;
+                this["IsSyncTime"] = value;
             }
         }
 
@@ -35,7 +35,7 @@ namespace Common {
                 return (string)this["lastCom"];
             }
             set {
-                this["lastCom"] = (object)value;
+                this["lastCom"] = value;
             }
         }
 
@@ -47,7 +47,7 @@ namespace Common {
                 return (string)this["Setting"];
             }
             set {
-                this["Setting"] = (object)value;
+                this["Setting"] = value;
             }
         }
 
@@ -59,7 +59,7 @@ namespace Common {
                 return (string)this["userName"];
             }
             set {
-                this["userName"] = (object)value;
+                this["userName"] = value;
             }
         }
 
@@ -71,7 +71,7 @@ namespace Common {
                 return (string)this["password"];
             }
             set {
-                this["password"] = (object)value;
+                this["password"] = value;
             }
         }
 
@@ -83,7 +83,7 @@ namespace Common {
                 return (string)this["lastArduinoCom"];
             }
             set {
-                this["lastArduinoCom"] = (object)value;
+                this["lastArduinoCom"] = value;
             }
         }
 
@@ -95,7 +95,7 @@ namespace Common {
                 return (string)this["lastArduinoEyeCom"];
             }
             set {
-                this["lastArduinoEyeCom"] = (object)value;
+                this["lastArduinoEyeCom"] = value;
             }
         }
 
@@ -107,7 +107,7 @@ namespace Common {
                 return (string)this["remoteServer"];
             }
             set {
-                this["remoteServer"] = (object)value;
+                this["remoteServer"] = value;
             }
         }
 
